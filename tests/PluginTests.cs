@@ -94,8 +94,9 @@ namespace DockSpeed.Tests
 
         private static string Dump(IEnumerable<CodeInstruction> code) => string.Join("\n", code);
 
-        private static int CountLdcR4(IEnumerable<CodeInstruction> code, float value) =>
-            code.Count(c => c.opcode == OpCodes.Ldc_R4 && (float)c.operand == value);
+        private static bool IsLdcR4(CodeInstruction c, float value) => c.opcode == OpCodes.Ldc_R4 && (float)c.operand == value;
+
+        private static int CountLdcR4(IEnumerable<CodeInstruction> code, float value) => code.Count(c => IsLdcR4(c, value));
 
         private static bool CallsBypass(IEnumerable<CodeInstruction> code) =>
             code.Any(c => c.operand is MethodInfo m && m.Name == "ShouldBypassFlightMultiplier");
@@ -177,7 +178,7 @@ namespace DockSpeed.Tests
         {
             Start(drone: "4");
             List<CodeInstruction> none = Original("InternalTickLocal", out ILGenerator generator);
-            none.First(c => c.opcode == OpCodes.Ldc_R4 && (float)c.operand == 0.016666668f).operand = 0.5f;
+            none.First(c => IsLdcR4(c, 0.016666668f)).operand = 0.5f;
             List<CodeInstruction> two = Original("InternalTickLocal", out generator);
             two.InsertRange(0, new[]
             {
@@ -199,7 +200,7 @@ namespace DockSpeed.Tests
         {
             Start(ship: "4", flight: "4");
             List<CodeInstruction> code = Original("InternalTickRemote", out ILGenerator generator);
-            code.First(c => c.opcode == OpCodes.Ldc_R4 && (float)c.operand == 0.03335f).operand = 0.5f;
+            code.First(c => IsLdcR4(c, 0.03335f)).operand = 0.5f;
             List<CodeInstruction> padSkipped = Transpile("ShipTranspiler", code, generator);
 
             Assert.Contains("运输船进出塔补丁：匹配数异常（起点停靠台 1/2", log.ToString());
@@ -208,7 +209,7 @@ namespace DockSpeed.Tests
             Assert.True(CallsBypass(padSkipped));
 
             code = Original("InternalTickRemote", out generator);
-            code.First(c => c.opcode == OpCodes.Ldc_R4 && (float)c.operand == 0.12f).operand = 0.5f;
+            code.First(c => IsLdcR4(c, 0.12f)).operand = 0.5f;
             List<CodeInstruction> flightSkipped = Transpile("ShipTranspiler", code, generator);
 
             Assert.Contains("运输船飞行段补丁：性能系数、加速度局部变量或 ShipData 字段的匹配结果异常", log.ToString());
