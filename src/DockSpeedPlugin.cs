@@ -189,7 +189,7 @@ namespace DockSpeed
                     object value = CollectorFlagField.GetValue(remoteStation);
                     collector = value is bool b && b;
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     // The lock guards the shared set because this can run from any thread that
                     // ticks stations.
